@@ -159,7 +159,7 @@ namespace Lordenex.Toolkit.Networking.Tcp.Client
                         byte[]	arrFastPathEnabled = BitConverter.GetBytes( 1 );
                         try
                         {
-                            m_refClientSocket.Client.IOControl( unchecked(	(int)IOControlCode.LoopbackFastPath ), arrFastPathEnabled, null );
+                            m_refClientSocket.Client.IOControl( -1744830448, arrFastPathEnabled, null ); // SIO_LOOPBACK_FAST_PATH
                         }
                         catch( SystemException )
                         {
