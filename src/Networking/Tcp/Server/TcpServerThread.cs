@@ -32,6 +32,34 @@ namespace Lordenex.Toolkit.Networking.Tcp.Server
             m_strIpAddress = strIPAddress;
             m_nPort = nPort;
             m_bEnableLoopbackFastPath = bEnableLoopbackFastPath;
+
+            // Listen before Start returns, so that an agent can connect right after it.
+            if (m_strIpAddress.ToLower() == "localhost")
+            {
+                m_refServerListener = new TcpListener(IPAddress.Loopback, m_nPort);
+
+                if (m_bEnableLoopbackFastPath)
+                {
+                    byte[] arrOptionInValue = BitConverter.GetBytes(1);
+                    const int SIO_LOOPBACK_FAST_PATH = (-1744830448);
+                    try
+                    {
+                        m_refServerListener.Server.IOControl(SIO_LOOPBACK_FAST_PATH, arrOptionInValue, null);
+                    }
+                    catch (SystemException)
+                    {
+                        Console.WriteLine("Setting Loopback Fast Path Failed");
+                    }
+                }
+            }
+            else
+            {
+                m_refServerListener = new TcpListener(IPAddress.Parse(m_strIpAddress), m_nPort);
+            }
+
+            m_refServerListener.Start();
+
+            m_refServer.IsServerRunning = true;
         }
 
         #endregion
@@ -113,33 +141,6 @@ namespace Lordenex.Toolkit.Networking.Tcp.Server
 
         public void Run()
         {
-            if (m_strIpAddress.ToLower() == "localhost")
-            {
-                m_refServerListener = new TcpListener(IPAddress.Loopback, m_nPort);
-
-                if (m_bEnableLoopbackFastPath)
-                {
-                    byte[] arrOptionInValue = BitConverter.GetBytes(1);
-                    const int SIO_LOOPBACK_FAST_PATH = (-1744830448);
-                    try
-                    {
-                        m_refServerListener.Server.IOControl(SIO_LOOPBACK_FAST_PATH, arrOptionInValue, null);
-                    }
-                    catch (SystemException)
-                    {
-                        Console.WriteLine("Setting Loopback Fast Path Failed");
-                    }
-                }
-            }
-            else
-            {
-                m_refServerListener = new TcpListener(IPAddress.Parse(m_strIpAddress), m_nPort);
-            }
-
-            m_refServerListener.Start();
-
-            m_refServer.IsServerRunning = true;
-
             TcpClient refClient = null;
 
             NetworkStream refClientStream = null;
