@@ -41,7 +41,7 @@ namespace Lordenex.Toolkit.Tests
         {
             Order refOrder = new Order { IsPaid = true, Number = 9000000000, Total = 12.75f, Customer = "Ann",
                 MainLine = new Line { Product = "pen", Quantity = 3 },
-                Lines = new ArrayList { new Line { Product = "ink", Quantity = 1 }, new Line { Product = "pad", Quantity = 2 } } };
+                Lines = new ArrayList { new Line { Product = "ink", Quantity = 1 }, null, new Line { Product = "pad", Quantity = 2 } } };
 
             XElement eltOrder = GenericSerializer.Serialize( refOrder );
 
@@ -51,7 +51,8 @@ namespace Lordenex.Toolkit.Tests
             Assert.Equal( "12.75", (string)eltOrder.Attribute( "Total" ) );
             Assert.Null( eltOrder.Attribute( "Comment" ) );
             Assert.Equal( "Line", eltOrder.Element( "MainLine" ).Element( "Line" ).Name.LocalName );
-            Assert.Equal( 2, eltOrder.Element( "Lines" ).Elements( "Line" ).Count() );
+            // A null entry is left out, as a null field is.
+            Assert.Equal( 2, eltOrder.Element( "Lines" ).Elements().Count() );
 
             Order refCopy = (Order)GenericDeserializer.Deserialize( XElement.Parse( eltOrder.ToString() ), typeof( Order ).Assembly );
 

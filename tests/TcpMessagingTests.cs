@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using Lordenex.Toolkit.Networking.Tcp;
 using Lordenex.Toolkit.Networking.Tcp.Client;
@@ -95,6 +96,87 @@ namespace Lordenex.Toolkit.Tests
         }
 
         [Fact]
+        public void TheNameIsReadWholeAndASilentClientHoldsUpNoOther()
+        {
+            BlockingCollection<string> lstConnected = new BlockingCollection<string>();
+            m_refServer.ClientConnected += ( refSender, refArgs ) => lstConnected.Add( refArgs.ClientID );
+
+            // The length prefix of "zeta" arrives in two pieces.
+            using TcpClient refPieces = new TcpClient( "127.0.0.1", m_nPort ) { NoDelay = true };
+            refPieces.GetStream().Write( new byte[] { 0, 0 } );
+            Thread.Sleep( 200 );
+            refPieces.GetStream().Write( new byte[] { 0, 5 } );
+            refPieces.GetStream().Write( Encoding.ASCII.GetBytes( "zeta\0" ) );
+            Assert.True( lstConnected.TryTake( out string strName, c_nWait ) );
+            Assert.Equal( "zeta", strName );
+
+            // A client that connects and sends nothing is dropped in time, and the next one is heard.
+            using TcpClient refSilent = new TcpClient( "127.0.0.1", m_nPort );
+            Thread.Sleep( 200 );
+            TcpAgentService refAgent = new TcpAgentService( "eta" );
+            m_lstAgents.Add( refAgent );
+            Assert.True( refAgent.Connect( "localhost", m_nPort ) );
+            Assert.True( lstConnected.TryTake( out strName, 2 * c_nWait ) );
+            Assert.Equal( "eta", strName );
+        }
+
+        [Fact]
+        public void APeerGoneInTheMiddleOfADataBlockIsDisconnected()
+        {
+            BlockingCollection<string> lstDisconnected = new BlockingCollection<string>();
+            m_refServer.ClientDisconnected += ( refSender, refArgs ) => lstDisconnected.Add( refArgs.ClientID );
+
+            using( TcpClient refPeer = new TcpClient( "127.0.0.1", m_nPort ) )
+            {
+                NetworkStream refStream = refPeer.GetStream();
+                TcpClientListener.WriteString( refStream, "theta" );
+                TcpClientListener.WriteString( refStream, MessageTypes.c_strDataMessage );
+                TcpClientListener.WriteString( refStream, "blob" );
+                TcpClientListener.WriteString( refStream, "1000" );
+                refStream.Write( new byte[ 10 ] );
+            }
+
+            Assert.True( lstDisconnected.TryTake( out string strName, c_nWait ) );
+            Assert.Equal( "theta", strName );
+        }
+
+        [Fact]
+        public void AReconnectedAgentKeepsItsNameWhenTheOldConnectionDrops()
+        {
+            TcpAgentService refOld = Connect( "iota" );
+            TcpAgentService refNew = Connect( "iota" );
+            BlockingCollection<string> lstDisconnected = new BlockingCollection<string>();
+            m_refServer.ClientDisconnected += ( refSender, refArgs ) => lstDisconnected.Add( refArgs.ClientID );
+            BlockingCollection<string> lstGot = new BlockingCollection<string>();
+            refNew.RegisterBinding( "^hi$", ( strMessage, arrParameters, refData ) => lstGot.Add( strMessage ) );
+
+            refOld.Stop();
+            Assert.True( lstDisconnected.TryTake( out string strName, c_nWait ) );
+
+            m_refServer.SendMessage( "iota", "hi" );
+            Assert.True( lstGot.TryTake( out strName, c_nWait ) );
+        }
+
+        [Fact]
+        public void AnAgentLeavingDuringALongSendLeavesTheServerRunning()
+        {
+            TcpAgentService refGone = Connect( "kappa" );
+            BlockingCollection<string> lstDisconnected = new BlockingCollection<string>();
+            m_refServer.ClientDisconnected += ( refSender, refArgs ) => lstDisconnected.Add( refArgs.ClientID );
+
+            m_refServer.SendData( "kappa", "blob", new byte[ 8000000 ] );
+            Thread.Sleep( 50 );
+            refGone.Stop();
+            Assert.True( lstDisconnected.TryTake( out string strName, c_nWait ) );
+
+            TcpAgentService refNext = Connect( "lambda" );
+            BlockingCollection<string> lstGot = new BlockingCollection<string>();
+            m_refServer.RegisterBinding( "lambda", "^hi$", ( strMessage, arrParameters, refData ) => lstGot.Add( strMessage ) );
+            refNext.SendMessage( "hi" );
+            Assert.True( lstGot.TryTake( out strName, c_nWait ) );
+        }
+
+        [Fact]
         public void TextsReachMatchingBindingsWithTheirGroups()
         {
             TcpAgentService refAgent = Connect( "beta" );
@@ -164,6 +246,10 @@ namespace Lordenex.Toolkit.Tests
             refAgent.SendMessage( "step 1" );
             refAgent.SetInitializationCompleted();
             refAgent.SendMessage( "step 2" );
+            BlockingCollection<byte[]> lstData = new BlockingCollection<byte[]>();
+            m_refServer.RegisterBinding( "epsilon", "^blob$", ( strMessage, arrParameters, refData ) => lstData.Add( ( (TcpDataProvider)refData ).GetSafeBuffer() ) );
+            refAgent.SendData( "blob", new byte[] { 1, 2, 3 } );
+            refAgent.SendData( "blob", new byte[] { 4, 5, 6 } );
             Assert.False( lstGot.TryTake( out string strGot, 500 ) );
 
             m_refServer.SetInitializationCompleted( "epsilon" );
@@ -171,6 +257,12 @@ namespace Lordenex.Toolkit.Tests
             Assert.Equal( "step 1", strGot );
             Assert.True( lstGot.TryTake( out strGot, c_nWait ) );
             Assert.Equal( "step 2", strGot );
+
+            // Each data block held meanwhile keeps its own bytes.
+            Assert.True( lstData.TryTake( out byte[] arrGot, c_nWait ) );
+            Assert.Equal( new byte[] { 1, 2, 3 }, arrGot );
+            Assert.True( lstData.TryTake( out arrGot, c_nWait ) );
+            Assert.Equal( new byte[] { 4, 5, 6 }, arrGot );
         }
     }
 }

@@ -74,6 +74,10 @@ namespace Lordenex.Toolkit.Serializer
 
                     foreach (Object refObj in refArrayList)
                     {
+                        // A null entry is left out, as a null field is.
+                        if (refObj == null)
+                            continue;
+
                         eltArray.Add(GenericSerializer.Serialize(refObj));
                     }
 

@@ -21,6 +21,11 @@ namespace Lordenex.Toolkit.Networking.Tcp
         public const int c_nMaxDataReadAtOne = 65534;
 
         /// <summary>
+        /// The max length of a string read from the stream, the size of the receive buffer.
+        /// </summary>
+        public const int c_nMaxStringLength = 10000000;
+
+        /// <summary>
         /// The next available binding ID.
         /// </summary>
         static public long	s_nNextBindingID = 0;
@@ -161,6 +166,11 @@ namespace Lordenex.Toolkit.Networking.Tcp
                                     {
                                         int	nDataRequested = Math.Min( c_nMaxDataReadAtOne, nRemainingData );
                                         int	nDataReceived = refStream.Read( m_arrReceiveBuffer, nReadOffset, nDataRequested );
+                                        if( nDataReceived == 0 )
+                                        {
+                                            // The stream ended before the block did.
+                                            throw new EndOfStreamException();
+                                        }
                                         nReadOffset += nDataReceived;
                                         nRemainingData -= nDataReceived;
                                     }
@@ -256,84 +266,97 @@ namespace Lordenex.Toolkit.Networking.Tcp
             {
                 Thread.Sleep( 10 );
 
-                // Create a list of messages to send.
-                lock( m_lstPendingInOutMessages )
+                try
                 {
-                    // Only send messages once we are inited.
-                    if( m_bIsInitializationCompleted == true )
+                    // Create a list of messages to send.
+                    lock( m_lstPendingInOutMessages )
                     {
-                        // Dequeue the next message from the outgoing object list.
-                        if( m_lstPendingInOutMessages.Count > 0 )
+                        // Only send messages once we are inited.
+                        if( m_bIsInitializationCompleted == true )
                         {
-                            object	refObject = m_lstPendingInOutMessages[ 0 ];
-                            m_lstPendingInOutMessages.RemoveAt( 0 );
-
-                            // Depending on the object, get a stream and write data.
-                            if( refObject is TcpStringMessage )
+                            // Dequeue the next message from the outgoing object list.
+                            if( m_lstPendingInOutMessages.Count > 0 )
                             {
-                                string strMessage = (refObject as TcpStringMessage).Message;
+                                object	refObject = m_lstPendingInOutMessages[ 0 ];
+                                m_lstPendingInOutMessages.RemoveAt( 0 );
 
-                                // Get a new stream.
-                                NetworkStream refStream = m_refClientSocket.GetStream();
-
-                                // Write out all info to that stream.
-                                WriteString( refStream, MessageTypes.c_strTextMessage );
-                                WriteString( refStream, strMessage );
-                            }
-                            else if( refObject is TcpDataMessage )
-                            {
-                                string strMessage = (refObject as TcpDataMessage).Message;
-                                byte[] arrData = (refObject as TcpDataMessage).Data;
-
-                                // Get a new stream.
-                                NetworkStream refStream = m_refClientSocket.GetStream();
-
-                                // Write out message and data length.
-                                WriteString( refStream, MessageTypes.c_strDataMessage );
-                                WriteString( refStream, strMessage );
-                                string	strDataTotalLength = arrData.Length.ToString(CultureInfo.InvariantCulture);
-                                WriteString( refStream, strDataTotalLength );
-
-                                // Write out data.
-                                BinaryWriter refDataStream = new BinaryWriter( refStream );
-                                refDataStream.Write( arrData );
-                                refDataStream.Flush();
-                            }
-                            else if( refObject is TcpGetRequestMessage )
-                            {
-                                string	strMessage = (refObject as TcpGetRequestMessage).Message;
-                                Action<string>	dlgResult = (refObject as TcpGetRequestMessage).ResultDelegate;
-
-                                // Get a new stream.
-                                NetworkStream refStream = m_refClientSocket.GetStream();
-
-                                // Add this request id to the lookup table.
-                                lock( m_mapRequestIDToCallbacks )
+                                // Depending on the object, get a stream and write data.
+                                if( refObject is TcpStringMessage )
                                 {
-                                    m_mapRequestIDToCallbacks[ s_nNextGetMessageRequestID ] = dlgResult;
+                                    string strMessage = (refObject as TcpStringMessage).Message;
+
+                                    // Get a new stream.
+                                    NetworkStream refStream = m_refClientSocket.GetStream();
+
+                                    // Write out all info to that stream.
+                                    WriteString( refStream, MessageTypes.c_strTextMessage );
+                                    WriteString( refStream, strMessage );
                                 }
+                                else if( refObject is TcpDataMessage )
+                                {
+                                    string strMessage = (refObject as TcpDataMessage).Message;
+                                    byte[] arrData = (refObject as TcpDataMessage).Data;
 
-                                // Write out all info to that stream.
-                                WriteString( refStream, MessageTypes.c_strGetRequestMessage + " " + s_nNextGetMessageRequestID.ToString(CultureInfo.InvariantCulture) );
-                                WriteString( refStream, strMessage );
+                                    // Get a new stream.
+                                    NetworkStream refStream = m_refClientSocket.GetStream();
 
-                                // Increment next request ID.
-                                ++s_nNextGetMessageRequestID;
-                            }
-                            else if( refObject is TcpGetResultMessage )
-                            {
-                                long	nRequestID = (refObject as TcpGetResultMessage).RequestID;
-                                string	strMessage = (refObject as TcpGetResultMessage).Message;
+                                    // Write out message and data length.
+                                    WriteString( refStream, MessageTypes.c_strDataMessage );
+                                    WriteString( refStream, strMessage );
+                                    string	strDataTotalLength = arrData.Length.ToString(CultureInfo.InvariantCulture);
+                                    WriteString( refStream, strDataTotalLength );
 
-                                // Get a new stream.
-                                NetworkStream refStream = m_refClientSocket.GetStream();
+                                    // Write out data.
+                                    BinaryWriter refDataStream = new BinaryWriter( refStream );
+                                    refDataStream.Write( arrData );
+                                    refDataStream.Flush();
+                                }
+                                else if( refObject is TcpGetRequestMessage )
+                                {
+                                    string	strMessage = (refObject as TcpGetRequestMessage).Message;
+                                    Action<string>	dlgResult = (refObject as TcpGetRequestMessage).ResultDelegate;
 
-                                // Write out all info to that stream.
-                                WriteString( refStream, MessageTypes.c_strGetResultMessage + " " + nRequestID.ToString(CultureInfo.InvariantCulture) );
-                                WriteString( refStream, strMessage );
+                                    // Get a new stream.
+                                    NetworkStream refStream = m_refClientSocket.GetStream();
+
+                                    // Take the next request ID, which other listeners' emitters share.
+                                    long	nRequestID = Interlocked.Increment( ref s_nNextGetMessageRequestID ) - 1;
+
+                                    // Add this request id to the lookup table.
+                                    lock( m_mapRequestIDToCallbacks )
+                                    {
+                                        m_mapRequestIDToCallbacks[ nRequestID ] = dlgResult;
+                                    }
+
+                                    // Write out all info to that stream.
+                                    WriteString( refStream, MessageTypes.c_strGetRequestMessage + " " + nRequestID.ToString(CultureInfo.InvariantCulture) );
+                                    WriteString( refStream, strMessage );
+                                }
+                                else if( refObject is TcpGetResultMessage )
+                                {
+                                    long	nRequestID = (refObject as TcpGetResultMessage).RequestID;
+                                    string	strMessage = (refObject as TcpGetResultMessage).Message;
+
+                                    // Get a new stream.
+                                    NetworkStream refStream = m_refClientSocket.GetStream();
+
+                                    // Write out all info to that stream.
+                                    WriteString( refStream, MessageTypes.c_strGetResultMessage + " " + nRequestID.ToString(CultureInfo.InvariantCulture) );
+                                    WriteString( refStream, strMessage );
+                                }
                             }
                         }
                     }
+                }
+                catch( IOException )
+                {
+                    // Connection is lost.
+                    break;
+                }
+                catch( InvalidOperationException )
+                {
+                    // Connection is closed.
+                    break;
                 }
             }
         }
@@ -388,6 +411,11 @@ namespace Lordenex.Toolkit.Networking.Tcp
                     // Client is not connected yet, store off this message.
                     lock( m_lstPendingOutInMessages )
                     {
+                        // Keep a copy of the data, as the next data message is read into the same receive buffer.
+                        if( refData is TcpDataProvider )
+                        {
+                            refData = new TcpDataProvider( (refData as TcpDataProvider).GetSafeBuffer(), (refData as TcpDataProvider).DataLength );
+                        }
                         m_lstPendingOutInMessages.Add( new KeyValuePair<string, object>( strMessage, refData ) );
                     }
                 }
@@ -399,7 +427,8 @@ namespace Lordenex.Toolkit.Networking.Tcp
         /// </summary>
         public void SetInitializationCompleted()
         {
-            // Process all pending messages.
+            // Process all pending messages; the bindings are locked first, as in ResolveBindings.
+            lock( m_lstBindings )
             lock( m_lstPendingOutInMessages )
             {
                 // Set init complete.
@@ -477,7 +506,7 @@ namespace Lordenex.Toolkit.Networking.Tcp
         public long RegisterBinding( string strRegExpr, BindingCallback dlgCallback )
         {
             // Generate next unique ID
-            long	nID = s_nNextBindingID++;
+            long	nID = Interlocked.Increment( ref s_nNextBindingID ) - 1;
 
             // Add the binding to the binding list.
             lock( m_lstBindings )
@@ -524,9 +553,9 @@ namespace Lordenex.Toolkit.Networking.Tcp
         {
             strString = "";
 
-            // Read the length prefix.
+            // Read the length prefix, which may come in pieces.
             byte[]	arrPrefixBytes = new byte[ 4 ];
-            if( refStream.Read( arrPrefixBytes, 0, 4 ) != 0 )
+            if( refStream.ReadAtLeast( arrPrefixBytes, 4, false ) == 4 )
             {
                 // Reverse if bit convertor is little endian.
                 if( BitConverter.IsLittleEndian == true )
@@ -535,6 +564,12 @@ namespace Lordenex.Toolkit.Networking.Tcp
                 }
 
                 int		nStringPrefixLength = BitConverter.ToInt32( arrPrefixBytes, 0 );
+
+                // A length that holds not even the terminator, or exceeds the receive buffer, cannot be read.
+                if( nStringPrefixLength < 1 || nStringPrefixLength > c_nMaxStringLength )
+                {
+                    return false;
+                }
 
                 // Create new string.
                 byte[]	arrStringBytes = new byte[ nStringPrefixLength ];
@@ -551,7 +586,7 @@ namespace Lordenex.Toolkit.Networking.Tcp
                     nTotalRead += nRead;
                 }
 
-                if( nTotalRead != 0 )
+                if( nTotalRead == nStringPrefixLength )
                 {
                     // Convert bytes to string.
                     strString = Encoding.ASCII.GetString( arrStringBytes );

@@ -193,10 +193,10 @@ namespace Lordenex.Toolkit.Networking.Tcp.Client
                     // Close the stream if opened.
                     NetworkStream	refStream = m_refClientSocket.GetStream();
                     refStream.Close();
-
-                    // Close the client.
-                    m_refClientSocket.Close();
                 }
+
+                // Close the client, also when it never connected.
+                m_refClientSocket.Close();
 
                 // Remove from pool.
                 m_refClientSocket = null;

@@ -51,7 +51,7 @@ namespace Lordenex.Toolkit.Networking.Tcp.Server
         /// </summary>
         protected override void HandleClientDisconnection()
         {
-            m_refServer.HandleClientDisconnection( m_strClientName );
+            m_refServer.HandleClientDisconnection( m_strClientName, this );
         }
     }
 }

@@ -132,11 +132,12 @@ namespace Lordenex.Toolkit.Networking.Tcp.Server
         /// Handles this client when it is disconnected.
         /// </summary>
         /// <param name="strClientID">The client being disconnected.</param>
-        public void HandleClientDisconnection( string strClientID )
+        /// <param name="refClientListener">The listener of the connection that is lost.</param>
+        public void HandleClientDisconnection( string strClientID, TcpServerClientListener refClientListener )
         {
             if( m_refServerThread != null )
             {
-                m_refServerThread.HandleClientDisconnection( strClientID );
+                m_refServerThread.HandleClientDisconnection( strClientID, refClientListener );
             }
             RaiseClientDisconnected( strClientID );
         }

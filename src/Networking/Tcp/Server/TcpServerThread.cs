@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -123,11 +124,12 @@ namespace Lordenex.Toolkit.Networking.Tcp.Server
         }
 
 
-        public void HandleClientDisconnection(string strClientID)
+        public void HandleClientDisconnection(string strClientID, TcpServerClientListener refClientListener)
         {
             lock (m_refClientsThread)
             {
-                if (m_refClientsThread.ContainsKey(strClientID))
+                // A client that reconnected under this ID keeps it when its old connection is lost.
+                if (m_refClientsThread.ContainsKey(strClientID) && m_refClientsThread[strClientID] == refClientListener)
                 {
                     m_refClientsThread.Remove(strClientID);
                 }
@@ -160,9 +162,21 @@ namespace Lordenex.Toolkit.Networking.Tcp.Server
 
                 refClientStream = refClient.GetStream();
 
+                // Wait a bounded time for the ID, so that a silent client holds up no other; Listen clears it.
+                refClient.ReceiveTimeout = 5000;
+
                 string strClientID = "";
 
-                TcpClientListener.ReadString(refClientStream, out strClientID);
+                try
+                {
+                    TcpClientListener.ReadString(refClientStream, out strClientID);
+                }
+                catch (IOException)
+                {
+                    // No ID in time, drop this client.
+                    refClient.Close();
+                    continue;
+                }
 
                 lock (m_refClientsThread)
                 {
