@@ -28,7 +28,7 @@ namespace Lordenex.Toolkit.ServicesLocator
 
 
 
-        #region STRUCTORS
+        #region CONSTRUCTORS
 
         protected ServicesLocator()
         {
@@ -37,7 +37,7 @@ namespace Lordenex.Toolkit.ServicesLocator
         #endregion
 
 
-        #region ORDONNANCED METHODS
+        #region METHODS
 
         public void Register<T>(T refProvider)
             where T : IServicesProvider

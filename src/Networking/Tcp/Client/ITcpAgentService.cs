@@ -4,7 +4,7 @@ namespace Lordenex.Toolkit.Networking.Tcp.Client
 {
     public interface ITcpAgentService : Lordenex.Toolkit.ServicesLocator.IServicesProvider
     {
-        #region ORDONNANCED METHODS
+        #region METHODS
 
         void SetInitializationCompleted();
 

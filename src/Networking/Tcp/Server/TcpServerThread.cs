@@ -25,7 +25,7 @@ namespace Lordenex.Toolkit.Networking.Tcp.Server
 
         #endregion
 
-        #region STRUCTORS
+        #region CONSTRUCTORS
 
         public TcpServerThread(TcpServerService refServer, string strIPAddress, int nPort, Boolean bEnableLoopbackFastPath)
         {
@@ -65,7 +65,7 @@ namespace Lordenex.Toolkit.Networking.Tcp.Server
 
         #endregion
 
-        #region ORDONNANCED METHODS
+        #region METHODS
 
         public void SetInitializationCompleted(string strClientID)
         {
