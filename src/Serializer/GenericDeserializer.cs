@@ -9,10 +9,6 @@ namespace Lordenex.Toolkit.Serializer
 {
     public class GenericDeserializer
     {
-        static GenericDeserializer()
-        {
-        }
-
         public static Object Deserialize(XElement eltElement, Assembly refDTOAssembly)
         {
             string strTypeName = eltElement.Name.LocalName;

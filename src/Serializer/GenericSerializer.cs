@@ -16,8 +16,7 @@ namespace Lordenex.Toolkit.Serializer
 
             XElement eltElement = new XElement(strType);
 
-            XAttribute attNamespace = new XAttribute("Namespace", strNamespace);
-            eltElement.Add(attNamespace);
+            eltElement.Add(new XAttribute("Namespace", strNamespace));
 
             FieldInfo[] arrFields = objType.GetFields(BindingFlags.FlattenHierarchy | BindingFlags.Instance | BindingFlags.Public);
 
@@ -32,36 +31,28 @@ namespace Lordenex.Toolkit.Serializer
 
                 if (refFieldInfo.FieldType == typeof(Boolean))
                 {
-                    XAttribute attTemp = new XAttribute(strField, ((Boolean)objValue).ToString(CultureInfo.InvariantCulture));
-
-                    eltElement.Add(attTemp);
+                    eltElement.Add(new XAttribute(strField, ((Boolean)objValue).ToString(CultureInfo.InvariantCulture)));
 
                     continue;
                 }
 
                 if (refFieldInfo.FieldType == typeof(long))
                 {
-                    XAttribute attTemp = new XAttribute(strField, ((long)objValue).ToString(CultureInfo.InvariantCulture));
-
-                    eltElement.Add(attTemp);
+                    eltElement.Add(new XAttribute(strField, ((long)objValue).ToString(CultureInfo.InvariantCulture)));
 
                     continue;
                 }
 
                 if (refFieldInfo.FieldType == typeof(float))
                 {
-                    XAttribute attTemp = new XAttribute(strField, ((float)objValue).ToString(CultureInfo.InvariantCulture));
-
-                    eltElement.Add(attTemp);
+                    eltElement.Add(new XAttribute(strField, ((float)objValue).ToString(CultureInfo.InvariantCulture)));
 
                     continue;
                 }
 
                 if (refFieldInfo.FieldType == typeof(string))
                 {
-                    XAttribute attTemp = new XAttribute(strField, (string)objValue);
-
-                    eltElement.Add(attTemp);
+                    eltElement.Add(new XAttribute(strField, objValue));
 
                     continue;
                 }

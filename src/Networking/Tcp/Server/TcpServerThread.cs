@@ -42,7 +42,7 @@ namespace Lordenex.Toolkit.Networking.Tcp.Server
                 if (m_bEnableLoopbackFastPath)
                 {
                     byte[] arrOptionInValue = BitConverter.GetBytes(1);
-                    const int SIO_LOOPBACK_FAST_PATH = (-1744830448);
+                    const int SIO_LOOPBACK_FAST_PATH = -1744830448;
                     try
                     {
                         m_refServerListener.Server.IOControl(SIO_LOOPBACK_FAST_PATH, arrOptionInValue, null);
