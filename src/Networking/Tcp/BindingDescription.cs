@@ -33,7 +33,7 @@ namespace Lordenex.Toolkit.Networking.Tcp
         /// </summary>
         /// <param name="nId">An Id for this binding.</param>
         /// <param name="strExpression">A regular expression to match against.</param>
-        /// <param name="dlgCallback">The callback dlgCallback.</param>
+        /// <param name="dlgCallback">The callback to call when a string match occurs.</param>
         /// <param name="refData">The data associated with this binding.</param>
         public BindingDescription( long nId, string strExpression, BindingCallback dlgCallback, Object refData = null )
         {

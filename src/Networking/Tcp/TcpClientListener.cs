@@ -435,10 +435,10 @@ namespace Lordenex.Toolkit.Networking.Tcp
                 m_bIsInitializationCompleted = true;
 
                 // Process all pending messages.
-                foreach( KeyValuePair<string, object> KeyValuePair in m_lstPendingOutInMessages )
+                foreach( KeyValuePair<string, object> refPendingMessage in m_lstPendingOutInMessages )
                 {
                     // Process the message.
-                    ResolveBindings( KeyValuePair.Key, KeyValuePair.Value );
+                    ResolveBindings( refPendingMessage.Key, refPendingMessage.Value );
                 }
 
                 // Clear the list.
